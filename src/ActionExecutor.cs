@@ -159,7 +159,7 @@ namespace ReportProcessor
                             string dynamicFormula = formulaTemplate;
                             foreach (var kvp in colMap)
                             {
-                                string replacement = Convert.ToString((range.Cells[r, kvp.Value] as Excel.Range)?.Value2) ?? "0";
+                                string replacement = Convert.ToString((range.Cells[r, kvp.Value] as Excel.Range)?.Value2 ?? 0);
                                 dynamicFormula = dynamicFormula.Replace(kvp.Key, replacement);
                             }
                             try
@@ -371,7 +371,6 @@ namespace ReportProcessor
                                 {
                                     currentGroup = val;
                                     groupStart = r + 1;
-                                    hasGroup = true;
                                 }
                                 else
                                 {
@@ -379,6 +378,7 @@ namespace ReportProcessor
                                     {
                                         sortWindows.Add(new ValueTuple<int, int>(groupStart, r - 1));
                                         currentGroup = null;
+                                        hasGroup = true;
                                     }
                                 }
                             }

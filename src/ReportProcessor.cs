@@ -79,8 +79,8 @@ namespace ReportProcessor
                         new()
                         {
                             ["action"] = "populateColumn",
-                            ["columnHeader"] = "PTO Amt",
-                            ["value"] = "PTO Hrs * Tx Rate"
+                            ["targetHeader"] = "PTO Amt",
+                            ["formula"] = "PTO Hrs * Tx Rate"
                         },
                         new()
                         {
@@ -124,13 +124,12 @@ namespace ReportProcessor
                         {
                             ["action"] = "sortRows",
                             ["sortBy"] = new List<string> { "Employee" },
-                            ["sortDirection"] = new List<string> { "asc" }
+                            ["sortDirections"] = new List<string> { "asc" }
                         }
 						#endregion
 					}
 				};
                 File.WriteAllText(configPath, JsonConvert.SerializeObject(defaultConfig, Formatting.Indented));
-                return defaultConfig;
             }
             var loaded = JsonConvert.DeserializeObject<ProcessorConfig>(File.ReadAllText(configPath));
             loaded.Actions.RemoveAll(action => action.ContainsKey("action") && Convert.ToString(action["action"]).StartsWith("_"));
@@ -282,8 +281,8 @@ namespace ReportProcessor
             }
             finally
             {
-                if (workbook != null) Marshal.ReleaseComObject(workbook);
-                if (excelApp != null) Marshal.ReleaseComObject(excelApp);
+                if (workbook != null && Marshal.IsComObject(workbook)) Marshal.ReleaseComObject(workbook);
+                if (excelApp != null && Marshal.IsComObject(excelApp)) Marshal.ReleaseComObject(excelApp);
             }
         }
     }
