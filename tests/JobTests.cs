@@ -62,10 +62,10 @@ namespace ReportProcessor.Tests
         }
 
         // Processes the report as a dropped file is processed, with these actions in the config file.
-        private ISheet Process(string input, string actions)
+        private ISheet Process(string input, string actions, Action<int, int, string> updateStatus = null)
         {
             File.WriteAllText(ConfigPath, "{'HeaderRow':1,'OutputFileName':'{filename}_out.xlsx','Actions':" + actions + "}");
-            Processor.ProcessFile(input);
+            Processor.ProcessFile(input, updateStatus);
             return Sheet(Path.Combine(dir, Path.GetFileNameWithoutExtension(input) + "_out.xlsx"));
         }
 
@@ -100,21 +100,20 @@ namespace ReportProcessor.Tests
             if (extension != ".csv")
             {
                 var book = extension == ".xls" ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
-                var sheet = book.CreateSheet("Report");
-                sheet.CreateRow(0).CreateCell(0).SetCellValue("Name");
-                sheet.GetRow(0).CreateCell(1).SetCellValue("Hrs");
-                sheet.GetRow(0).CreateCell(2).SetCellValue("Pay");
-                sheet.CreateRow(1).CreateCell(0).SetCellValue("Ann");
-                sheet.GetRow(1).CreateCell(1).SetCellValue(2);
-                sheet.GetRow(1).CreateCell(2).SetCellValue(5);
+                var report = book.CreateSheet("Report");
+                report.CreateRow(0).CreateCell(0).SetCellValue("Name");
+                report.GetRow(0).CreateCell(1).SetCellValue("Hrs");
+                report.GetRow(0).CreateCell(2).SetCellValue("Pay");
+                report.CreateRow(1).CreateCell(0).SetCellValue("Ann");
+                report.GetRow(1).CreateCell(1).SetCellValue(2);
+                report.GetRow(1).CreateCell(2).SetCellValue(5);
                 using (var stream = File.Create(input)) book.Write(stream);
             }
-            File.WriteAllText(ConfigPath, "{'HeaderRow':1,'OutputFileName':'{filename}_out.xlsx','Actions':[{'action':'renameColumn','from':'Pay','to':'Rate'},"
-                + "{'action':'insertColumn','afterColumnHeader':'Rate','newHeader':'Amt'},{'action':'populateColumn','targetHeader':'Amt','formula':'Hrs * Rate'}]}");
             var steps = new List<string>();
-            Processor.ProcessFile(input, (step, total, text) => steps.Add($"{step}/{total} {text}"));
+            var sheet = Process(input, "[{'action':'renameColumn','from':'Pay','to':'Rate'},{'action':'insertColumn','afterColumnHeader':'Rate','newHeader':'Amt'},"
+                + "{'action':'populateColumn','targetHeader':'Amt','formula':'Hrs * Rate'}]", (step, total, text) => steps.Add($"{step}/{total} {text}"));
             Assert.Equal(new[] { "1/3 Executing: renameColumn", "2/3 Executing: insertColumn", "3/3 Executing: populateColumn" }, steps);
-            Assert.Equal(new[] { "Name|Hrs|Rate|Amt", "Ann|2|5|10" }, Rows(Sheet(Path.Combine(dir, "report_out.xlsx"))));
+            Assert.Equal(new[] { "Name|Hrs|Rate|Amt", "Ann|2|5|10" }, Rows(sheet));
         }
 
         [Fact]
