@@ -84,9 +84,16 @@ namespace Microsoft.Office.Interop.Excel
                     else quoted = false;
                     continue;
                 }
-                if (ch == '"') quoted = true;
-                else if (ch != ',' && ch != '\r' && ch != '\n') field.Append(ch);
-                if (ch != ',' && ch != '\r' && ch != '\n') continue;
+                if (ch == '"')
+                {
+                    quoted = true;
+                    continue;
+                }
+                if (ch != ',' && ch != '\r' && ch != '\n')
+                {
+                    field.Append(ch);
+                    continue;
+                }
                 var value = field.ToString();
                 if (value.Length > 0) sheet.At(row, column).Value = double.TryParse(value, out var number) ? (object)number : value;
                 field.Clear();
@@ -108,6 +115,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             var book = new XSSFWorkbook();
             var styles = new Dictionary<string, ICellStyle>();
+            var formats = book.CreateDataFormat();
             foreach (var sheet in Sheets.List)
             {
                 var target = book.CreateSheet(sheet.Name);
@@ -126,7 +134,7 @@ namespace Microsoft.Office.Interop.Excel
                         if (!styles.TryGetValue(key, out var style))
                         {
                             style = styles[key] = book.CreateCellStyle();
-                            if (cell.NumberFormat != null) style.DataFormat = book.CreateDataFormat().GetFormat(cell.NumberFormat);
+                            if (cell.NumberFormat != null) style.DataFormat = formats.GetFormat(cell.NumberFormat);
                             if (cell.Color is int color)
                             {
                                 ((XSSFCellStyle)style).SetFillForegroundColor(new XSSFColor(new[] { (byte)color, (byte)(color >> 8), (byte)(color >> 16) }));
