@@ -157,7 +157,7 @@ namespace ReportProcessor
                         for (int r = startRow; r <= lastRow; r++)
                         {
                             string dynamicFormula = formulaTemplate;
-                            foreach (var kvp in colMap)
+                            foreach (var kvp in colMap.OrderByDescending(entry => entry.Key.Length))
                             {
                                 string replacement = Convert.ToString((range.Cells[r, kvp.Value] as Excel.Range)?.Value2 ?? 0);
                                 dynamicFormula = dynamicFormula.Replace(kvp.Key, replacement);
@@ -413,7 +413,7 @@ namespace ReportProcessor
                                     int idx = colMap[columnHeader] - 1;
                                     string valA = a[idx]?.ToString() ?? "";
                                     string valB = b[idx]?.ToString() ?? "";
-                                    int compare = string.Compare(valA, valB, StringComparison.OrdinalIgnoreCase);
+                                    int compare = a[idx] is double numA && b[idx] is double numB ? numA.CompareTo(numB) : string.Compare(valA, valB, StringComparison.OrdinalIgnoreCase);
                                     if (compare != 0) return dir == "desc" ? -compare : compare;
                                 }
                                 return 0;

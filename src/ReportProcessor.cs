@@ -276,11 +276,11 @@ namespace ReportProcessor
 				}
 
 				workbook.SaveAs(path, Excel.XlFileFormat.xlOpenXMLWorkbook);
-                workbook.Close(false);
-                excelApp.Quit();
             }
             finally
             {
+                workbook?.Close(false);
+                excelApp?.Quit();
                 if (workbook != null && Marshal.IsComObject(workbook)) Marshal.ReleaseComObject(workbook);
                 if (excelApp != null && Marshal.IsComObject(excelApp)) Marshal.ReleaseComObject(excelApp);
             }

@@ -201,10 +201,10 @@ namespace ReportProcessor.Tests
         }
 
         [Fact]
-        public void PopulateColumn_ComputesTheFormulaPerRowBlankAsZero()
+        public void PopulateColumn_ComputesTheFormulaPerRowBlankAsZeroLongestHeaderFirst()
         {
-            var sheet = Execute("PTO Hrs,Tx Rate,PTO Amt\n8,25\n,25\nx,25\n", "[{'action':'populateColumn','targetHeader':'PTO Amt','formula':'PTO Hrs * Tx Rate'}]");
-            Assert.Equal(new[] { "PTO Hrs|Tx Rate|PTO Amt", "8|25|200", "|25|0", "x|25|#ERR" }, Rows(sheet));
+            var sheet = Execute("Hrs,PTO Hrs,Tx Rate,PTO Amt\n1,8,25\n1,,25\n1,x,25\n", "[{'action':'populateColumn','targetHeader':'PTO Amt','formula':'PTO Hrs * Tx Rate'}]");
+            Assert.Equal(new[] { "Hrs|PTO Hrs|Tx Rate|PTO Amt", "1|8|25|200", "1||25|0", "1|x|25|#ERR" }, Rows(sheet));
         }
 
         [Theory]
@@ -255,10 +255,10 @@ namespace ReportProcessor.Tests
         }
 
         [Fact]
-        public void SortRows_SortsAllRowsAboveALastTotalWithoutGroups()
+        public void SortRows_SortsAllRowsAboveALastTotalWithoutGroupsNumbersByValue()
         {
-            var sheet = Execute(",Employee,Hrs\n,Cy,3\n,Ann,1\n,Bob,2\nTotal,,6\n", "[{'action':'sortRows','sortBy':['Employee']}]");
-            Assert.Equal(new[] { "|Employee|Hrs", "|Ann|1", "|Bob|2", "|Cy|3", "Total||6" }, Rows(sheet));
+            var sheet = Execute(",Employee,Hrs\n,Cy,10\n,Ann,9\n,Bob,2\nTotal,,21\n", "[{'action':'sortRows','sortBy':['Hrs']}]");
+            Assert.Equal(new[] { "|Employee|Hrs", "|Bob|2", "|Ann|9", "|Cy|10", "Total||21" }, Rows(sheet));
         }
     }
 }
