@@ -154,10 +154,11 @@ namespace ReportProcessor
                         int targetColIdx = colMap[targetHeader];
                         int startRow = headerRow + 1;
                         int lastRow = range.Rows.Count;
+                        var headersLongestFirst = colMap.OrderByDescending(entry => entry.Key.Length).ToList();
                         for (int r = startRow; r <= lastRow; r++)
                         {
                             string dynamicFormula = formulaTemplate;
-                            foreach (var kvp in colMap.OrderByDescending(entry => entry.Key.Length))
+                            foreach (var kvp in headersLongestFirst)
                             {
                                 string replacement = Convert.ToString((range.Cells[r, kvp.Value] as Excel.Range)?.Value2 ?? 0);
                                 dynamicFormula = dynamicFormula.Replace(kvp.Key, replacement);
