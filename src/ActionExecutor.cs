@@ -287,9 +287,7 @@ namespace ReportProcessor
 
                         for (int r = headerRow + 1; r <= range.Rows.Count; r++)
                         {
-                            Excel.Range colARange = range.Cells[r, 1] as Excel.Range;
-                            object colAValRaw = colARange != null ? colARange.Value2 : null;
-                            string colAVal = Convert.ToString(colAValRaw)?.Trim();
+                            string colAVal = Convert.ToString((range.Cells[r, 1] as Excel.Range)?.Value2)?.Trim();
 
                             if (!string.IsNullOrEmpty(colAVal))
                             {
@@ -363,9 +361,7 @@ namespace ReportProcessor
                         bool hasGroup = false;
                         for (int r = headerRow + 1; r <= range.Rows.Count; r++)
                         {
-                            Excel.Range colARange = range.Cells[r, 1] as Excel.Range;
-                            object valRaw = colARange != null ? colARange.Value2 : null;
-                            string val = Convert.ToString(valRaw)?.Trim();
+                            string val = Convert.ToString((range.Cells[r, 1] as Excel.Range)?.Value2)?.Trim();
                             if (!string.IsNullOrEmpty(val))
                             {
                                 if (currentGroup == null)
