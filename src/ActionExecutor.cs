@@ -346,16 +346,16 @@ namespace ReportProcessor
                         var sortByArr = actionObj["sortBy"] as JArray;
                         if (sortByArr == null) break;
                         var sortDirArr = actionObj.ContainsKey("sortDirections") ? actionObj["sortDirections"] as JArray : null;
-                        var activeSortFields = new List<ValueTuple<string, string>>();
+                        var activeSortFields = new List<(string, string)>();
                         for (int s = 0; s < sortByArr.Count; s++)
                         {
                             string col = Convert.ToString(sortByArr[s]);
                             string dir = (sortDirArr != null && s < sortDirArr.Count) ? Convert.ToString(sortDirArr[s]).ToLower() : "asc";
-                            if (colMap.ContainsKey(col)) activeSortFields.Add(new ValueTuple<string, string>(col, dir));
+                            if (colMap.ContainsKey(col)) activeSortFields.Add((col, dir));
                         }
                         if (activeSortFields.Count == 0) break;
 
-                        var sortWindows = new List<ValueTuple<int, int>>();
+                        var sortWindows = new List<(int, int)>();
                         string currentGroup = null;
                         int groupStart = headerRow + 1;
                         bool hasGroup = false;
@@ -373,7 +373,7 @@ namespace ReportProcessor
                                 {
                                     if (val.StartsWith(currentGroup) && val.EndsWith("Total", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        sortWindows.Add(new ValueTuple<int, int>(groupStart, r - 1));
+                                        sortWindows.Add((groupStart, r - 1));
                                         currentGroup = null;
                                         hasGroup = true;
                                     }
@@ -386,7 +386,7 @@ namespace ReportProcessor
                             int checkLast = range.Rows.Count;
                             string checkValRaw = Convert.ToString((range.Cells[checkLast, 1] as Excel.Range)?.Value2)?.Trim();
                             if (!string.IsNullOrEmpty(checkValRaw) && checkValRaw.EndsWith("Total", StringComparison.OrdinalIgnoreCase)) checkLast--;
-                            sortWindows.Add(new ValueTuple<int, int>(headerRow + 1, checkLast));
+                            sortWindows.Add((headerRow + 1, checkLast));
                         }
 
                         foreach (var window in sortWindows)
