@@ -137,12 +137,12 @@ namespace ReportProcessor
                         string afterCol = Convert.ToString(actionObj["afterColumnHeader"]);
                         string newHeader = Convert.ToString(actionObj["newHeader"]);
                         if (!colMap.ContainsKey(afterCol)) break;
-                        int rcInsert = colMap[afterCol] + 1;
-                        ((Excel.Range)range.Cells[1, rcInsert]).EntireColumn.Insert(Excel.XlInsertShiftDirection.xlShiftToRight, Type.Missing);
-                        range.Cells[headerRow, rcInsert].Value2 = newHeader;
+                        int insertIdx = colMap[afterCol] + 1;
+                        ((Excel.Range)range.Cells[1, insertIdx]).EntireColumn.Insert(Excel.XlInsertShiftDirection.xlShiftToRight, Type.Missing);
+                        range.Cells[headerRow, insertIdx].Value2 = newHeader;
                         var newColMap = new Dictionary<string, int>();
-                        foreach (var kvp in colMap) newColMap[kvp.Key] = kvp.Value >= rcInsert ? kvp.Value + 1 : kvp.Value;
-                        newColMap[newHeader] = rcInsert;
+                        foreach (var kvp in colMap) newColMap[kvp.Key] = kvp.Value >= insertIdx ? kvp.Value + 1 : kvp.Value;
+                        newColMap[newHeader] = insertIdx;
                         colMap = newColMap;
                         break;
 
@@ -246,10 +246,10 @@ namespace ReportProcessor
                                 int sourcePos = colMap[colName];
                                 if (sourcePos != targetPos)
                                 {
-                                    var tCol = (Excel.Range)range.Columns[sourcePos];
-                                    var nextCol = (Excel.Range)range.Columns[targetPos];
-                                    tCol.Cut(Type.Missing);
-                                    nextCol.Insert(Excel.XlInsertShiftDirection.xlShiftToRight, Type.Missing);
+                                    var sourceCol = (Excel.Range)range.Columns[sourcePos];
+                                    var targetCol = (Excel.Range)range.Columns[targetPos];
+                                    sourceCol.Cut(Type.Missing);
+                                    targetCol.Insert(Excel.XlInsertShiftDirection.xlShiftToRight, Type.Missing);
                                     colMap.Clear();
                                     for (int c = 1; c <= range.Columns.Count; c++)
                                     {
@@ -271,8 +271,8 @@ namespace ReportProcessor
                             {
                                 foreach (var tok in arrEx)
                                 {
-                                    string hh = Convert.ToString(tok);
-                                    if (!string.IsNullOrWhiteSpace(hh)) excludeSet.Add(hh);
+                                    string excludeHeader = Convert.ToString(tok);
+                                    if (!string.IsNullOrWhiteSpace(excludeHeader)) excludeSet.Add(excludeHeader);
                                 }
                             }
                         }
@@ -384,8 +384,8 @@ namespace ReportProcessor
                         if (!hasGroup)
                         {
                             int checkLast = range.Rows.Count;
-                            string checkValRaw = Convert.ToString((range.Cells[checkLast, 1] as Excel.Range)?.Value2)?.Trim();
-                            if (!string.IsNullOrEmpty(checkValRaw) && checkValRaw.EndsWith("Total", StringComparison.OrdinalIgnoreCase)) checkLast--;
+                            string lastVal = Convert.ToString((range.Cells[checkLast, 1] as Excel.Range)?.Value2)?.Trim();
+                            if (!string.IsNullOrEmpty(lastVal) && lastVal.EndsWith("Total", StringComparison.OrdinalIgnoreCase)) checkLast--;
                             sortWindows.Add((headerRow + 1, checkLast));
                         }
 
