@@ -281,7 +281,7 @@ namespace ReportProcessor
                         int prevDataEndRow = -1;
                         var subtotalRows = new List<int>();
 
-                        int grpColor = actionObj.ContainsKey("groupHeaderColor") ? ParseExcelColor(actionObj["groupHeaderColor"]) : 0xCCFFFF;
+                        int grpColor = actionObj.ContainsKey("groupHeaderColor") ? ParseExcelColor(actionObj["groupHeaderColor"]) : NamedColors["LightYellow"];
                         int subColor = actionObj.ContainsKey("groupTotalColor") ? ParseExcelColor(actionObj["groupTotalColor"]) : 0xF0B000;
                         int rptColor = actionObj.ContainsKey("reportTotalColor") ? ParseExcelColor(actionObj["reportTotalColor"]) : 0xD9D9D9;
 
